@@ -62,9 +62,10 @@ namespace Melmedex.Artemis.Hosting.SignalR
                                 var rawValue = (string)value.GetType().GetField("_value", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(value);
                                 var actual = JsonConvert.DeserializeObject(
                                     rawValue,
+                                    method.Parameters[i].ParameterType,
                                     _serializerSettings
                                 );
-                                if (!method.Parameters[i].ParameterType.IsInstanceOfType(actual))
+                                if (actual != null && !method.Parameters[i].ParameterType.IsInstanceOfType(actual))
                                 {
                                     throw new InvalidOperationException(
                                         $"No DTO translation type found for parameter {method.Parameters[i].Name} (Provided type {actual.GetType().FullName}, expected {method.Parameters[i].ParameterType.FullName})"
@@ -76,7 +77,7 @@ namespace Melmedex.Artemis.Hosting.SignalR
                     }
                     for (var i = 0; i < parameters.Count; ++i)
                     {
-                        if (!method.Parameters[i].ParameterType.IsInstanceOfType(parameters[i]))
+                        if (parameters[i] != null && !method.Parameters[i].ParameterType.IsInstanceOfType(parameters[i]))
                         {
                             throw new ArgumentException(
                                 $"Parameter index {i} ({method.Parameters[i].Name}) expected {method.Parameters[i].ParameterType.FullName}, got {parameters[i].GetType().FullName}"

@@ -8,6 +8,7 @@ using Melmedex.Artemis.Hosting.SignalR.Messages;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.Owin.Logging;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Melmedex.Artemis.Hosting.SignalR.Tests
@@ -112,14 +113,15 @@ namespace Melmedex.Artemis.Hosting.SignalR.Tests
         {
             Assert.Equal(42, _session.Invoke("Twice", "21"));
             Assert.IsType<StatusMessage>(_session.Invoke("Echo", JsonOf(typeof(StatusMessage))));
+            Assert.Null(_session.Invoke("Echo", "null"));
             Assert.Empty(_logger.Critical);
         }
 
         [Fact]
         public void DtoOfTheWrongTypeIsLoggedAndThrown()
         {
-            var error = Assert.Throws<InvalidOperationException>(() => _session.Invoke("Echo", JsonOf(typeof(OperationMessage))));
-            Assert.StartsWith("No DTO translation type found", error.Message);
+            var error = Assert.Throws<JsonSerializationException>(() => _session.Invoke("Echo", JsonOf(typeof(OperationMessage))));
+            Assert.StartsWith("Type specified in JSON", error.Message);
             Assert.Same(error, _logger.Critical.Single());
         }
 
