@@ -226,10 +226,10 @@ namespace Melmedex.Artemis.Hosting.SignalR
         /// <summary>
         /// Implementation of OWIN startup
         /// </summary>
-        /// <param name="obj"></param>
-        private void PerformWebAppStartup(IAppBuilder obj)
+        /// <param name="app"></param>
+        private void PerformWebAppStartup(IAppBuilder app)
         {
-            obj.SetLoggerFactory(new ArtemisLoggerFactory(this));
+            app.SetLoggerFactory(new ArtemisLoggerFactory(this));
 
             var hubConfiguration = new HubConfiguration
             {
@@ -237,7 +237,7 @@ namespace Melmedex.Artemis.Hosting.SignalR
                 Resolver = GlobalHost.DependencyResolver
             };
 
-            obj.MapSignalR(hubConfiguration);
+            app.MapSignalR(hubConfiguration);
         }
 
         /// <summary>
