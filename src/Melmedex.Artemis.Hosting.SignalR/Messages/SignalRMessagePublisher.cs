@@ -29,7 +29,7 @@ namespace Melmedex.Artemis.Hosting.SignalR.Messages
             lock (_lock)
             {
                 var context = _host.GetClientServiceContext<ISessionMessageClient>();
-                ((dynamic)context.Clients.All).OnSessionMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
+                context.Clients.All.OnSessionMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
             }
         }
 
@@ -39,7 +39,7 @@ namespace Melmedex.Artemis.Hosting.SignalR.Messages
             lock (_lock)
             {
                 var context = _host.GetClientServiceContext<ISimulationMessageClient>();
-                ((dynamic)context.Clients.All).OnSimulationMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
+                context.Clients.All.OnSimulationMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
             }
         }
 
@@ -49,7 +49,7 @@ namespace Melmedex.Artemis.Hosting.SignalR.Messages
             lock (_lock)
             {
                 var context = _host.GetClientServiceContext<ISimulationMessageClient>();
-                ((dynamic)context.Clients.All).OnOperationMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
+                context.Clients.All.OnOperationMessageReceived(JsonConvert.SerializeObject(message, _serializerSettings)).Wait();
             }
         }
     }
